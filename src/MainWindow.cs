@@ -62,6 +62,9 @@ namespace Chatsome_server_host
             log = new StreamWriter(fs);
             log.AutoFlush = true;
 
+            // Event: 'window_closed'
+            Closed += (s, e) => log.Dispose();
+
             // Init sock host
             _sockHost = new SocketHost(false);
 
@@ -118,7 +121,9 @@ namespace Chatsome_server_host
                 if (m != "")
                 {
                     IPackage packet = Translator.TranslateBack(m);
-                    if (packet is Command)
+
+                    // Clients may only look at the lists; kick, ban and unban are the operator's
+                    if (packet is Command && new[] { "list", "banlist" }.Contains((packet as Command).Name))
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
@@ -235,6 +240,8 @@ namespace Chatsome_server_host
             catch (Exception except)
             {
                 Log.Write(except);
+
+                MessageBox.Show("Could not host: " + except.Message);
             }
         }
 

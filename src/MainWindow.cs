@@ -66,7 +66,7 @@ namespace Chatsome_server_host
             Closed += (s, e) => log.Dispose();
 
             // Init sock host
-            _sockHost = new SocketHost(false);
+            _sockHost = new SocketHost(_enableLog);
 
             // Event: 'client_connected'
             _sockHost.ClientConnected += (s, u) =>

@@ -57,9 +57,8 @@ namespace Chatsome_server_host
         private void InitSockHost()
         {
             // Init log file
-            StreamWriter log = null;
             FileStream fs = new FileStream("chat.log", FileMode.Create);
-            log = new StreamWriter(fs);
+            StreamWriter log = new StreamWriter(fs);
             log.AutoFlush = true;
 
             // Event: 'window_closed'
@@ -220,8 +219,8 @@ namespace Chatsome_server_host
                     return;
                 }
 
-                _sockHost.IsUniqueIPEnabled = (chbUniqueIP.IsChecked == true) ? true : false;
-                _sockHost.IsUniqueUserEnabled = (chbUniqueUser.IsChecked == true) ? true : false;
+                _sockHost.IsUniqueIPEnabled = chbUniqueIP.IsChecked == true;
+                _sockHost.IsUniqueUserEnabled = chbUniqueUser.IsChecked == true;
                 _sockHost.Password = tbMsg.Text;
                 _sockHost.SpamTimeout = Int32.Parse(tbSpamTimeout.Text);
                 _sockHost.ServerName = tbServerName.Text;
